@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorlaFen.Utils.Tests
+{
+    public class LoggerTests
+    {
+        /// <summary>
+        /// Today's log as Logger names it, for the tests that look for what a job logged.
+        /// </summary>
+        internal static string TodaysLog()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter");
+            return File.ReadAllText(Path.Combine(folder, "Log_" + DateTime.Now.ToString("dddd, dd MMMM yyyy") + ".txt"));
+        }
+
+        [Fact]
+        public void LoggingAppendsTheLevelAndMessageToTodaysFile()
+        {
+            string message = "logger test " + Guid.NewGuid();
+            Logger.Logging(message, Logger.errorType.WARNING);
+            Assert.Contains(" - WARNING: " + message + Environment.NewLine, TodaysLog());
+        }
+
+        [Fact]
+        public void TheLastInputPathReplacesTheOneBefore()
+        {
+            string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter", "input.txt");
+            File.Delete(stored);
+            Assert.Equal("File not exist", Logger.ReadDataFromFile());
+
+            Logger.ClearAndWriteDataToFile("/data/first run.dta");
+            Logger.ClearAndWriteDataToFile("/data/second.dta");
+            Assert.Equal("/data/second.dta" + Environment.NewLine, Logger.ReadDataFromFile());
+        }
+    }
+}
