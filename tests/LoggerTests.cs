@@ -9,12 +9,14 @@ namespace TorlaFen.Utils.Tests
     public class LoggerTests
     {
         /// <summary>
-        /// Today's log as Logger names it, for the tests that look for what a job logged.
+        /// Today's log as Logger names it (empty before the day's first line), for the tests that look
+        /// for what a job logged.
         /// </summary>
         internal static string TodaysLog()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter");
-            return File.ReadAllText(Path.Combine(folder, "Log_" + DateTime.Now.ToString("dddd, dd MMMM yyyy") + ".txt"));
+            string log = Path.Combine(folder, "Log_" + DateTime.Now.ToString("dddd, dd MMMM yyyy") + ".txt");
+            return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
         }
 
         [Fact]
