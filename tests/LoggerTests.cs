@@ -8,14 +8,15 @@ namespace TorlaFen.Utils.Tests
 {
     public class LoggerTests
     {
+        private static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter");
+
         /// <summary>
         /// Today's log as Logger names it (empty before the day's first line), for the tests that look
         /// for what a job logged.
         /// </summary>
         internal static string TodaysLog()
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter");
-            string log = Path.Combine(folder, "Log_" + DateTime.Now.ToString("dddd, dd MMMM yyyy") + ".txt");
+            string log = Path.Combine(Folder, "Log_" + DateTime.Now.ToString("dddd, dd MMMM yyyy") + ".txt");
             return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
         }
 
@@ -30,8 +31,7 @@ namespace TorlaFen.Utils.Tests
         [Fact]
         public void TheLastInputPathReplacesTheOneBefore()
         {
-            string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmetra", "Converter", "input.txt");
-            File.Delete(stored);
+            File.Delete(Path.Combine(Folder, "input.txt"));
             Assert.Equal("File not exist", Logger.ReadDataFromFile());
 
             Logger.ClearAndWriteDataToFile("/data/first run.dta");
