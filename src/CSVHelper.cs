@@ -511,15 +511,17 @@ namespace TorlaFen.Utils
 
                             if (foundRows.Length > 0)
                             {
-                                string[] valueArray = nd.InnerText.Trim().Split(',');
+                                // Trailing commas are dropped so they add no empty group.
+                                string[] valueArray = nd.InnerText.Trim().TrimEnd(',').Split(',');
                                 // Number of sub-point rows, one per group of _fieldCount values,
                                 // rounded up. For example 10 values with _fieldCount 5 gives 2
-                                // rows.
+                                // rows. A short last group is padded with empty values.
                                 int extraRows = (int)Math.Ceiling((double)valueArray.Length / (double)_fieldCount);
                                 if (extraRows == 0)
                                 {
                                     extraRows = 1;
                                 }
+                                Array.Resize(ref valueArray, extraRows * _fieldCount);
                                 if (dtDtaRes.Rows.Count > 0)
                                 {
                                     int newControllerIndex = 0;

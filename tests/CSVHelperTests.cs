@@ -92,6 +92,13 @@ Leakage Current,,,,,,,,
         }
 
         [Fact]
+        public void ATESTAPWithATrailingCommaOrAShortLastGroupKeepsItsResults()
+        {
+            Assert.Equal(Convert(Sample), Convert(Sample.Replace("0.31L,-", "0.31L,-,")));
+            Assert.Contains(",,N,,,0.31 mA,0.500,0.000,", Convert(Sample.Replace("0.31L,-", "0.31L")));
+        }
+
+        [Fact]
         public void AValueStartingWithBangIsShownAsXXXX()
         {
             Assert.Contains(",,N,,,XXXX,0.500,0.000,P", Convert(Sample.Replace("0.31L", "!0.31L")));
