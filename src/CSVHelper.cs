@@ -754,17 +754,24 @@ namespace TorlaFen.Utils
                 // Saving in finally writes the CSV even after an error, so a partly filled report
                 // can still be produced. DisplayAlerts is turned off before Close so Excel shows
                 // no prompt.
-                oWB.SaveAs(_csvOutFile, XlFileFormat.xlCSV, Type.Missing, Type.Missing, false, false, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                oXL.DisplayAlerts = false;
-                oWB.Close(Type.Missing, Type.Missing, Type.Missing);
-                oXL.Application.Quit();
-                Marshal.ReleaseComObject(oWB);
-                Marshal.ReleaseComObject(oWB);
-                Marshal.ReleaseComObject(oXL.Application.Workbooks);
-                Marshal.ReleaseComObject(oXL.Application);
-                // Forces a collection so the released COM wrappers are freed and the Excel process
-                // can exit.
-                GC.Collect();
+                // Excel is closed and released even when SaveAs fails.
+                try
+                {
+                    oWB.SaveAs(_csvOutFile, XlFileFormat.xlCSV, Type.Missing, Type.Missing, false, false, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                }
+                finally
+                {
+                    oXL.DisplayAlerts = false;
+                    oWB.Close(Type.Missing, Type.Missing, Type.Missing);
+                    oXL.Application.Quit();
+                    Marshal.ReleaseComObject(oSheet);
+                    Marshal.ReleaseComObject(oWB);
+                    Marshal.ReleaseComObject(oXL.Application.Workbooks);
+                    Marshal.ReleaseComObject(oXL.Application);
+                    // Forces a collection so the released COM wrappers are freed and the Excel process
+                    // can exit.
+                    GC.Collect();
+                }
             }
         }
 
