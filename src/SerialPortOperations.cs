@@ -42,8 +42,8 @@ namespace TorlaFen.Utils
         /// <param name="portName">Port Name</param>
         public void OpenPort(string portName)
         {
-            // A new object is created on each call, so the IsOpen check below never closes a port
-            // opened earlier; that port stays open.
+            // A port opened earlier is closed before a new object replaces it.
+            ClosePort();
             _serialPort = new SerialPort();
             try
             {
