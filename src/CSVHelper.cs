@@ -95,7 +95,7 @@ namespace TorlaFen.Utils
             bool headerDone = false;
             string interData = string.Empty;
 
-            bool isFooter = false;
+            bool previousLineIsText = false;
             try
             {
                 while (!sr.EndOfStream)
@@ -127,14 +127,14 @@ namespace TorlaFen.Utils
                                 // are built.
                                 line = line.Replace("=", " id=\"");
                                 line = line.Replace(">", "\">");
-                                isFooter = false;
+                                previousLineIsText = false;
                             }
                             else if (line.Trim().Contains(@"<\"))   //xml
                             {
                                 // The file closes tags with a backslash, for example <\TEST>. It
                                 // becomes </TEST> so XmlDocument can parse it.
                                 line = line.Replace(@"<\", "</");
-                                isFooter = false;
+                                previousLineIsText = false;
                             }
                             else
                             {
@@ -142,11 +142,11 @@ namespace TorlaFen.Utils
                                 // further plain line gets a leading comma, so text spread over
                                 // several lines joins into one comma list. That list is split on
                                 // ',' when the results are built.
-                                if (isFooter)
+                                if (previousLineIsText)
                                 {
                                     line = "," + line;
                                 }
-                                isFooter = true;
+                                previousLineIsText = true;
                             }
 
                             // All body lines are joined with no separator, so an element's text is
@@ -388,14 +388,14 @@ namespace TorlaFen.Utils
                     {
                         // The id attribute comes from the tag rewrite in ReadDTAFile. An element
                         // without it would make this line throw.
-                        string clientCode = nd.Attributes["id"].Value.ToString();
+                        string testCode = nd.Attributes["id"].Value.ToString();
 
                         if (nd.Name == "TEST")
                         {
                             // LIKE does a substring match on the configured TestCode, and only the
                             // first matching config row is used. Apostrophes are doubled so a code
                             // that contains one doesn't break the filter expression.
-                            DataRow[] foundRows = dtBody.Select("TestCode like '%" + clientCode.Replace("'", "''") + "%'");
+                            DataRow[] foundRows = dtBody.Select("TestCode like '%" + testCode.Replace("'", "''") + "%'");
                             if (foundRows.Length > 0)
                             {
                                 string[] valueArray = nd.InnerText.Trim().Split(',');
@@ -406,7 +406,7 @@ namespace TorlaFen.Utils
                                 {
                                     var newRow = dtDtaRes.NewRow();
                                     newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                    newRow["TestCode"] = clientCode;
+                                    newRow["TestCode"] = testCode;
                                     newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                     if (valueArray.Length == 1)
                                     {
@@ -435,8 +435,8 @@ namespace TorlaFen.Utils
                                     // same component, so a component's results stay together.
                                     if (dtDtaRes.Rows.Count > 0)
                                     {
-                                        int newControllerIndex = 0;
-                                        bool isControllerPresent = false;
+                                        int newComponentIndex = 0;
+                                        bool isComponentPresent = false;
                                         for (int j = 0; j <= dtDtaRes.Rows.Count - 1; j++)
                                         {
                                             // The stored ComponentCode is untrimmed while the
@@ -444,16 +444,16 @@ namespace TorlaFen.Utils
                                             // spaces never match and the row goes to the end.
                                             if (dtDtaRes.Rows[j]["ComponentCode"].Equals(foundRows[0].Field<string>("ComponentCode").Trim()))
                                             {
-                                                isControllerPresent = true;
-                                                newControllerIndex = j + 1;
+                                                isComponentPresent = true;
+                                                newComponentIndex = j + 1;
                                                 break;
                                             }
                                         }
-                                        if (isControllerPresent)
+                                        if (isComponentPresent)
                                         {
                                             var newRow = dtDtaRes.NewRow();
                                             newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                            newRow["TestCode"] = clientCode;
+                                            newRow["TestCode"] = testCode;
                                             newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                             newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                             newRow["SubName"] = foundRows[0].Field<string>("SubName");
@@ -464,13 +464,13 @@ namespace TorlaFen.Utils
                                             newRow["Status"] = valueArray[3];
                                             newRow["Type"] = "TEST";
                                             newRow["Include"] = foundRows[0].Field<string>("Include");
-                                            dtDtaRes.Rows.InsertAt(newRow, newControllerIndex);
+                                            dtDtaRes.Rows.InsertAt(newRow, newComponentIndex);
                                         }
                                         else
                                         {
                                             var newRow = dtDtaRes.NewRow();
                                             newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                            newRow["TestCode"] = clientCode;
+                                            newRow["TestCode"] = testCode;
                                             newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                             newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                             newRow["SubName"] = foundRows[0].Field<string>("SubName");
@@ -489,7 +489,7 @@ namespace TorlaFen.Utils
                                     {
                                         var newRow = dtDtaRes.NewRow();
                                         newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                        newRow["TestCode"] = clientCode;
+                                        newRow["TestCode"] = testCode;
                                         newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                         newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                         newRow["SubName"] = foundRows[0].Field<string>("SubName");
@@ -507,7 +507,7 @@ namespace TorlaFen.Utils
                         }
                         else if (nd.Name == "TESTAP")
                         {
-                            DataRow[] foundRows = dtBody.Select("TestCode like '%" + clientCode.Replace("'", "''") + "%'");
+                            DataRow[] foundRows = dtBody.Select("TestCode like '%" + testCode.Replace("'", "''") + "%'");
 
                             if (foundRows.Length > 0)
                             {
@@ -524,8 +524,8 @@ namespace TorlaFen.Utils
                                 Array.Resize(ref valueArray, extraRows * _fieldCount);
                                 if (dtDtaRes.Rows.Count > 0)
                                 {
-                                    int newControllerIndex = 0;
-                                    bool isControllerPresent = false;
+                                    int newComponentIndex = 0;
+                                    bool isComponentPresent = false;
                                     bool isSubPointPresent = false;
                                     for (int j = 0; j <= dtDtaRes.Rows.Count - 1; j++)
                                     {
@@ -536,25 +536,25 @@ namespace TorlaFen.Utils
                                         if (dtDtaRes.Rows[j]["ComponentCode"].Equals(foundRows[0].Field<string>("ComponentCode").Trim())
                                             && dtDtaRes.Rows[j]["Type"].Equals("AP"))
                                         {
-                                            isControllerPresent = true;
-                                            newControllerIndex = j + 1;
+                                            isComponentPresent = true;
+                                            newComponentIndex = j + 1;
                                         }
 
                                         if (dtDtaRes.Rows[j]["ComponentCode"].Equals(foundRows[0].Field<string>("ComponentCode").Trim())
                                             && dtDtaRes.Rows[j]["TestPoint"].Equals(foundRows[0].Field<string>("TestPoint").Trim()) && dtDtaRes.Rows[j]["Type"].Equals("AP"))
                                         {
-                                            newControllerIndex = j + 1;
+                                            newComponentIndex = j + 1;
                                             isSubPointPresent = true;
                                             break;
                                         }
                                     }
-                                    if (isControllerPresent && isSubPointPresent)
+                                    if (isComponentPresent && isSubPointPresent)
                                     {
                                         for (int i = 0; i < extraRows; i++)
                                         {
                                             var newRow = dtDtaRes.NewRow();
                                             newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                            newRow["TestCode"] = clientCode;
+                                            newRow["TestCode"] = testCode;
                                             newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                             newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                             // Value positions in each group of five: 0 sub-name, 1
@@ -570,17 +570,17 @@ namespace TorlaFen.Utils
                                             newRow["Include"] = foundRows[0].Field<string>("Include");
                                             // The insert index moves on with each row so the
                                             // sub-points keep their order in the file.
-                                            dtDtaRes.Rows.InsertAt(newRow, newControllerIndex);
-                                            newControllerIndex++;
+                                            dtDtaRes.Rows.InsertAt(newRow, newComponentIndex);
+                                            newComponentIndex++;
                                         }
                                     }
-                                    else if (isControllerPresent && !isSubPointPresent)
+                                    else if (isComponentPresent && !isSubPointPresent)
                                     {
                                         for (int i = 0; i < extraRows; i++)
                                         {
                                             var newRow = dtDtaRes.NewRow();
                                             newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                            newRow["TestCode"] = clientCode;
+                                            newRow["TestCode"] = testCode;
                                             newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                             newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                             newRow["SubName"] = valueArray[i * _fieldCount];
@@ -591,8 +591,8 @@ namespace TorlaFen.Utils
                                             newRow["Status"] = valueArray[4 + (i * _fieldCount)];
                                             newRow["Type"] = "AP";
                                             newRow["Include"] = foundRows[0].Field<string>("Include");
-                                            dtDtaRes.Rows.InsertAt(newRow, newControllerIndex);
-                                            newControllerIndex++;
+                                            dtDtaRes.Rows.InsertAt(newRow, newComponentIndex);
+                                            newComponentIndex++;
                                         }
                                     }
                                     else
@@ -601,7 +601,7 @@ namespace TorlaFen.Utils
                                         {
                                             var newRow = dtDtaRes.NewRow();
                                             newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                            newRow["TestCode"] = clientCode;
+                                            newRow["TestCode"] = testCode;
                                             newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                             newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                             newRow["SubName"] = valueArray[i * _fieldCount];
@@ -622,7 +622,7 @@ namespace TorlaFen.Utils
                                     {
                                         var newRow = dtDtaRes.NewRow();
                                         newRow["ComponentCode"] = foundRows[0].Field<string>("ComponentCode");
-                                        newRow["TestCode"] = clientCode;
+                                        newRow["TestCode"] = testCode;
                                         newRow["ComponentName"] = foundRows[0].Field<string>("ComponentName");
                                         newRow["TestPoint"] = foundRows[0].Field<string>("TestPoint");
                                         newRow["SubName"] = valueArray[i * _fieldCount];
@@ -644,11 +644,11 @@ namespace TorlaFen.Utils
                 // between.
                 CSVHelper._headerLength = CSVHelper._headerLength + 3;
 
-                string prevControllerCode = string.Empty;
-                string prevTestCode = string.Empty;
+                string prevComponentCode = string.Empty;
+                string prevTestPoint = string.Empty;
                 for (int i = 0; i < dtDtaRes.Rows.Count; i++)
                 {
-                    bool isControllerPresent = false;
+                    bool isComponentPresent = false;
                     bool isTestPointPresent = false;
                     // Rows marked Include "N" are left out, as are rows whose high limit starts
                     // with "I". Skipped rows take up no sheet row.
@@ -657,13 +657,13 @@ namespace TorlaFen.Utils
                         // The component name is written only when it differs from the row before.
                         // The test point is written only when it also differs, so repeated names
                         // show as blank cells under the first one.
-                        if (dtDtaRes.Rows[i]["ComponentCode"].ToString().Trim().Equals(prevControllerCode))
+                        if (dtDtaRes.Rows[i]["ComponentCode"].ToString().Trim().Equals(prevComponentCode))
                         {
-                            isControllerPresent = true;
+                            isComponentPresent = true;
                         }
-                        if (dtDtaRes.Rows[i]["TestPoint"].ToString().Trim().Equals(prevTestCode) && !string.IsNullOrEmpty(dtDtaRes.Rows[i]["TestPoint"].ToString().Trim()))
+                        if (dtDtaRes.Rows[i]["TestPoint"].ToString().Trim().Equals(prevTestPoint) && !string.IsNullOrEmpty(dtDtaRes.Rows[i]["TestPoint"].ToString().Trim()))
                         {
-                            if (isControllerPresent)
+                            if (isComponentPresent)
                             {
                                 isTestPointPresent = true;
                             }
@@ -695,7 +695,7 @@ namespace TorlaFen.Utils
                         string status = dtDtaRes.Rows[i]["Status"].ToString().Trim() == "-" ? "P" : dtDtaRes.Rows[i]["Status"].ToString().Trim();
                         // Same component and test point as the row before: only the sub-name and
                         // the measurement columns are written.
-                        if (isControllerPresent & isTestPointPresent)
+                        if (isComponentPresent & isTestPointPresent)
                         {
                             oSheet.Cells[CSVHelper._headerLength, 3] = dtDtaRes.Rows[i]["SubName"].ToString().Trim();
                             oSheet.Cells[CSVHelper._headerLength, 6] = value;
@@ -706,9 +706,9 @@ namespace TorlaFen.Utils
 
                         // Same component but a new test point: the test point is written and
                         // remembered for the rows that follow.
-                        if (isControllerPresent && !isTestPointPresent)
+                        if (isComponentPresent && !isTestPointPresent)
                         {
-                            prevTestCode = dtDtaRes.Rows[i]["TestPoint"].ToString().Trim();
+                            prevTestPoint = dtDtaRes.Rows[i]["TestPoint"].ToString().Trim();
                             oSheet.Cells[CSVHelper._headerLength, 2] = dtDtaRes.Rows[i]["TestPoint"].ToString().Trim();
                             oSheet.Cells[CSVHelper._headerLength, 3] = dtDtaRes.Rows[i]["SubName"].ToString().Trim();
                             oSheet.Cells[CSVHelper._headerLength, 6] = value;
@@ -718,10 +718,10 @@ namespace TorlaFen.Utils
                         }
                         // A new component starts a block. Its name goes in column 1, and the
                         // comparison values are reset to this row.
-                        if (!isControllerPresent && !isTestPointPresent)
+                        if (!isComponentPresent && !isTestPointPresent)
                         {
-                            prevControllerCode = dtDtaRes.Rows[i]["ComponentCode"].ToString().Trim();
-                            prevTestCode = dtDtaRes.Rows[i]["TestPoint"].ToString().Trim();
+                            prevComponentCode = dtDtaRes.Rows[i]["ComponentCode"].ToString().Trim();
+                            prevTestPoint = dtDtaRes.Rows[i]["TestPoint"].ToString().Trim();
                             oSheet.Cells[CSVHelper._headerLength, 1] = dtDtaRes.Rows[i]["ComponentName"].ToString().Trim() ;
                             // With Include "YS" the test point shares the component name's row.
                             // Otherwise it moves to the next row.
