@@ -355,7 +355,7 @@ namespace TorlaFen.Utils
                 // Row layout after the header: the title goes two rows below the last header row
                 // and the column headings two rows under that. For example, if the last header row
                 // is 10, the title is on row 12, the headings on row 14, and the +1 here and the
-                // +3 at line 546 put the first result on row 16.
+                // +3 after the results are read put the first result on row 16.
                 CSVHelper._headerLength = CSVHelper._headerLength + 2;
                 oSheet.Cells[CSVHelper._headerLength, 1] = _esaDeviceType + " Test Results";
                 oSheet.Cells[CSVHelper._headerLength + 2, 1] = "Test Name";
@@ -388,7 +388,7 @@ namespace TorlaFen.Utils
                     {
                         // The id attribute comes from the tag rewrite in ReadDTAFile. An element
                         // without it would make this line throw.
-                        string testCode = nd.Attributes["id"].Value.ToString();
+                        string testCode = nd.Attributes["id"].Value;
 
                         if (nd.Name == "TEST")
                         {
@@ -516,7 +516,7 @@ namespace TorlaFen.Utils
                                 // Number of sub-point rows, one per group of _fieldCount values,
                                 // rounded up. For example 10 values with _fieldCount 5 gives 2
                                 // rows. A short last group is padded with empty values.
-                                int extraRows = (int)Math.Ceiling((double)valueArray.Length / (double)_fieldCount);
+                                int extraRows = (int)Math.Ceiling((double)valueArray.Length / _fieldCount);
                                 if (extraRows == 0)
                                 {
                                     extraRows = 1;
@@ -790,7 +790,7 @@ namespace TorlaFen.Utils
                     // The JSON must be an array of objects with matching keys, which Json.NET
                     // turns into DataTable columns. Any read or parse error is logged and an empty
                     // table is returned.
-                    csvConfig = (DataTable)JsonConvert.DeserializeObject(reader.ReadToEnd(), (typeof(DataTable)));
+                    csvConfig = (DataTable)JsonConvert.DeserializeObject(reader.ReadToEnd(), typeof(DataTable));
                 }
             }
             catch (Exception ex)

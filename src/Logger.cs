@@ -80,12 +80,9 @@ namespace TorlaFen.Utils
             {
                 return ERRORMSG;
             }
-            using (StreamReader sw = new StreamReader(filePath))
-            {
-                // The whole file is returned, including the trailing line break written by
-                // ClearAndWriteDataToFile.
-                readText = System.IO.File.ReadAllText(filePath); ;
-            }
+            // The whole file is returned, including the trailing line break written by
+            // ClearAndWriteDataToFile.
+            readText = System.IO.File.ReadAllText(filePath);
             return readText;
         }
     }
